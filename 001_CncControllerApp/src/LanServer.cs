@@ -268,7 +268,7 @@ public sealed class LanServer : IAsyncDisposable
         app.MapGet("/ping", (HttpContext context)
                 => Authorized(context) ? Results.NoContent() : Results.Unauthorized());
 
-        app.MapPost("/", Upload);
+        app.MapPost("/", (Delegate)Upload);
 
         app.Map("/socket", async context =>
         {

@@ -196,6 +196,8 @@ public sealed partial class MachineSession : IDisposable
     public bool CanCloseFile => Program != null && !JobActive;
     public bool CanStart => CanSendCommands && Program?.CanRun == true;
     public bool CanResumeFrom => CanStart && CanMove;
+    public bool CanFrame => CanMove && Toolpath?.CutBounds != null;
+    public bool CanRestorePosition => CanSetPosition && RememberedPosition != null;
 
     /// <summary>When on, the job is paused by default at the known break times.</summary>
     public bool CompressorPause
@@ -209,7 +211,7 @@ public sealed partial class MachineSession : IDisposable
             UpdateCompressors();
             // Switching the breaks off ends a break in progress at once instead of waiting for its
             // end time.
-            if (!value && _job?.State == JobState.Breaking)
+            if (!value && _job?.State == JobState.Break)
             {
                 Log(T("Planirana pauza isključena, nastavljam posao.", "Scheduled break switched off, continuing the job."));
                 _job.EndBreak();
@@ -245,7 +247,7 @@ public sealed partial class MachineSession : IDisposable
             _grblStarted = false;
             if (IsSimulatorPort(port))
             {
-                var firmware = port == Simulator11PortName ? SimulatedFirmware.Grbl11 : SimulatedFirmware.Grbl08;
+                var firmware = port == Simulator11PortName ? SimulatedFirmware.Grbl11 : SimulatedFirmware.Grbl08c;
                 if (_simulator == null || _simulator.Firmware != firmware)
                 {
                     _simulator?.Dispose();
@@ -346,7 +348,7 @@ public sealed partial class MachineSession : IDisposable
 
     private void OnGrblDisconnected(DisconnectReason reason, string detail)
     {
-        var why = reason == DisconnectReason.PortDisappeared
+        var why = reason == DisconnectReason.PortRemoved
             ? T("Veza prekinuta: port je nestao (USB isključen?).", "Connection lost: the port disappeared (USB unplugged?).")
             : T("Veza prekinuta: greška pri čitanju porta. ", "Connection lost: error reading the port. ") + detail;
         Log(why);
@@ -511,7 +513,7 @@ public sealed partial class MachineSession : IDisposable
         QuestionChanged?.Invoke();
     }
 
-    /// <summary>Sets the work position without moving the machine (G92). Always saves the result.</summary>
+    /// <summary>Sets the work position without moving the machine (G10 L2, see PositionRecovery). Always saves the result.</summary>
     private bool SetWorkPosition(Position work, string logText)
     {
         // Both the fresh-status check and the Idle check are needed: G92 computed from a stale
@@ -923,11 +925,11 @@ public sealed partial class MachineSession : IDisposable
 
     private void ReportIssues(GCodeProgram program)
     {
-        var shortened = program.Issues.Count(i => i.Kind == GCodeIssueKind.LineShortened);
+        var shortened = program.Issues.Count(i => i.Kind == GCodeIssueKind.Shortened);
         if (shortened > 0) Log(T($"  {shortened} linija skraćeno (decimale zaokružene na 3 mjesta) da stanu u Grbl bafer.", $"  {shortened} lines shortened (decimals rounded to 3 places) to fit Grbl's buffer."));
-        var endings = program.Issues.Count(i => i.Kind == GCodeIssueKind.ProgramEndDropped);
+        var endings = program.Issues.Count(i => i.Kind == GCodeIssueKind.ProgramEndRemoved);
         if (endings > 0) Log(T($"  Uklonjeno M2/M30 ({endings}x) - Grbl 0.8 se zna zablokirati na njima.", $"  Removed M2/M30 ({endings}x) - Grbl 0.8 can lock up on them."));
-        var unknownCommands = program.Issues.Where(i => i.Kind == GCodeIssueKind.UnknownCommand).ToList();
+        var unknownCommands = program.Issues.Where(i => i.Kind == GCodeIssueKind.UnsupportedRemoved).ToList();
         if (unknownCommands.Count > 0)
         {
             var commands = string.Join(", ", unknownCommands.SelectMany(i => i.Detail.Split(' ')).Distinct().Order());
@@ -1066,7 +1068,7 @@ public sealed partial class MachineSession : IDisposable
                     : T("Posao nastavljen od linije ", "Job resumed from line ") +
                         $"{job.Program.Lines[job.StartIndex].SourceLineNumber}.");
                 break;
-            case JobState.Breaking:
+            case JobState.Break:
                 OnCompressorBreak();
                 break;
             case JobState.Paused:
@@ -1092,7 +1094,7 @@ public sealed partial class MachineSession : IDisposable
                 _breakUntil = _breakStart = null;
                 // Only a Grbl restart with AutoResume on resumes by itself. The restart path then
                 // restores the position, and AutoResumeTick starts the job.
-                if (job.AbortReason == JobAbortReason.GrblReset && Settings.AutoResume)
+                if (job.AbortReason == JobAbortReason.GrblRestarted && Settings.AutoResume)
                 {
                     Log(T("Posao prekinut jer se Grbl restartovao.", "Job aborted because Grbl restarted.") + where);
                     SavePositionMemory();
@@ -1102,7 +1104,7 @@ public sealed partial class MachineSession : IDisposable
                 var why = job.AbortReason switch
                 {
                     JobAbortReason.Reset => T("Posao prekinut resetom.", "Job aborted by a reset."),
-                    JobAbortReason.GrblReset => T("Posao prekinut jer se Grbl restartovao.", "Job aborted because Grbl restarted."),
+                    JobAbortReason.GrblRestarted => T("Posao prekinut jer se Grbl restartovao.", "Job aborted because Grbl restarted."),
                     _ => T("Posao prekinut: veza je prekinuta.", "Job aborted: the connection was lost."),
                 };
                 Log(why + where + T(" Kad pozicija bude potvrđena, klikni \"Nastavi od...\".", " Once the position is confirmed, click \"Resume from...\"."));
@@ -1208,8 +1210,8 @@ public sealed partial class MachineSession : IDisposable
             {
                 var because = problem.Kind switch
                 {
-                    ResumeProblemKind.NoPosition => T("do kraja fajla nema više pokreta.", "there are no more moves to the end of the file."),
-                    ResumeProblemKind.Unsafe => T($"linija {problem.Line.SourceLineNumber} mijenja koordinatni sistem.", $"line {problem.Line.SourceLineNumber} changes the coordinate system."),
+                    ResumeProblemKind.NothingLeft => T("do kraja fajla nema više pokreta.", "there are no more moves to the end of the file."),
+                    ResumeProblemKind.UnsupportedCommand => T($"linija {problem.Line.SourceLineNumber} mijenja koordinatni sistem.", $"line {problem.Line.SourceLineNumber} changes the coordinate system."),
                     _ => T($"linija {problem.Line.SourceLineNumber} je predugačka kad joj se doda način kretanja.", $"line {problem.Line.SourceLineNumber} is too long once its motion mode is added."),
                 };
                 GiveUpAutoResume(because);
@@ -1282,7 +1284,7 @@ public sealed partial class MachineSession : IDisposable
 
     private void CompressorTick(DateTime now)
     {
-        if (_job is not { State: JobState.Breaking } || _breakUntil is not { } until || _breakStart is not { } start) return;
+        if (_job is not { State: JobState.Break } || _breakUntil is not { } until || _breakStart is not { } start) return;
         // The settled and late messages are each logged once per break; OnCompressorBreak resets
         // both flags.
         if (!_breakSettledLogged && _job.IsBreakSettled)

@@ -178,8 +178,8 @@ public sealed class PageApi
 
         var from = origin switch
         {
-            RemoteOrigin.Web => T("Sa weba", "From the web"),
-            RemoteOrigin.Lan => T("Iz lokalne mreže", "From the local network"),
+            RemoteLink.Origin => T("Sa weba", "From the web"),
+            LanServer.Origin => T("Iz lokalne mreže", "From the local network"),
             _ => origin,
         };
 
@@ -592,7 +592,7 @@ public sealed class PageApi
             JobStart = job is null ? null : s.JobStartedAt,
             JobEnd = remaining is { } until ? now + until : null,
             JobEvents = job is null ? Array.Empty<JobEventInfo>() : s.JobEvents.Select(e =>
-                new JobEventInfo(e.Time, e.Kind == JobEventKind.Break ? "break" : "restart", e.Line, e.Until)).ToArray(),
+                new JobEventInfo(e.Time, e.Kind == JobEventKind.CompressorBreak ? "break" : "restart", e.Line, e.Until)).ToArray(),
             CurrentLine = Texts.CurrentLine(s),
 
             CanPause = s.IsOpen,
@@ -649,7 +649,7 @@ public sealed class PageApi
 
         var segments = toolpath.Segments;
         // Each segment takes four numbers, X1, Y1, X2 and Y2, rounded to three decimals; the kind
-        // is 0 for a rapid move, 1 for a probe and 2 for everything else.
+        // is 0 for a rapid move, 1 for a feed move with the laser off and 2 for a cut.
         var lines = new double[segments.Count * 4];
         var lineIndex = new int[segments.Count];
         var kind = new int[segments.Count];
@@ -662,7 +662,7 @@ public sealed class PageApi
             lines[4 * i + 2] = Math.Round(s.X2, 3);
             lines[4 * i + 3] = Math.Round(s.Y2, 3);
             lineIndex[i] = s.LineIndex;
-            kind[i] = s.Kind switch { SegmentKind.Rapid => 0, SegmentKind.Probe => 1, _ => 2 };
+            kind[i] = s.Kind switch { SegmentKind.Rapid => 0, SegmentKind.Move => 1, _ => 2 };
         }
 
         return new ToolpathData(Path.GetFileName(_session.ProgramPath ?? ""), lines, lineIndex, kind);

@@ -150,7 +150,7 @@ public sealed class RemoteLink : IDisposable
             return Task.CompletedTask;
         };
         // When the connection closes, start again unless stopped.
-        connection.Closed += _ =>
+        connection.Closed += error =>
         {
             // Closed is raised once automatic reconnect gives up or the connection ends; with
             // ForeverRetry that is mostly a stop or a failed start, and this restarts the slow

@@ -65,16 +65,16 @@ public static class Texts
         if (!session.IsOpen) return Tone.Muted;
         // While the greeting from Grbl is awaited, the state is shown as needing attention even if
         // an older status is still held.
-        if (session.Connection == ConnectionStatus.WaitingForGrbl) return Tone.Attention;
+        if (session.Connection == ConnectionStatus.WaitingForGrbl) return Tone.Orange;
 
         // With no status yet the null state falls through to Muted, as do Check, Sleep and unknown
         // states.
         return session.LastStatus?.State switch
         {
-            MachineState.Idle => Tone.Good,
-            MachineState.Run or MachineState.Jog or MachineState.Home => Tone.Active,
-            MachineState.Hold or MachineState.Queue or MachineState.Door => Tone.Attention,
-            MachineState.Alarm => Tone.Bad,
+            MachineState.Idle => Tone.Green,
+            MachineState.Run or MachineState.Jog or MachineState.Home => Tone.Blue,
+            MachineState.Hold or MachineState.Queue or MachineState.Door => Tone.Orange,
+            MachineState.Alarm => Tone.Red,
             _ => Tone.Muted,
         };
     }
@@ -88,10 +88,10 @@ public static class Texts
         var l = session.Language;
         return session.Connection switch
         {
-            ConnectionStatus.WaitingForGrbl => (l.T("Čekam Grbl...", "Waiting for Grbl..."), Tone.Attention),
-            ConnectionStatus.Connected => ($"Grbl {session.Version}", Tone.Good),
-            ConnectionStatus.Lost => (l.T("Veza prekinuta", "Connection lost"), Tone.Bad),
-            _ => (l.T("Nije spojeno", "Not connected"), Tone.Neutral)
+            ConnectionStatus.WaitingForGrbl => (l.T("Čekam Grbl...", "Waiting for Grbl..."), Tone.Orange),
+            ConnectionStatus.Connected => ($"Grbl {session.Version}", Tone.Green),
+            ConnectionStatus.Lost => (l.T("Veza prekinuta", "Connection lost"), Tone.Red),
+            _ => (l.T("Nije spojeno", "Not connected"), Tone.Grey)
         };
     }
 
@@ -104,13 +104,13 @@ public static class Texts
         var l = session.Language;
         // With nothing remembered this returns a dash in the neutral tone, whatever
         // PositionWaiting says.
-        if (session.RememberedPosition is not { } p) return (l.T("Zapamćeno: -", "Remembered: -"), Tone.Neutral);
+        if (session.RememberedPosition is not { } p) return (l.T("Zapamćeno: -", "Remembered: -"), Tone.Grey);
 
         var waiting = session.PositionWaiting;
         return (
             l.T("Zapamćeno: ", "Remembered: ") + p +
             (waiting ? l.T("  - pozicija čeka potvrdu", "  - position waits for confirmation") : $"  ({session.RememberedAt:dd.MM. HH:mm})"),
-            waiting ? Tone.Attention : Tone.Neutral);
+            waiting ? Tone.Orange : Tone.Grey);
     }
 
     /// <summary>The question asked when restarted Grbl wants its old position back.</summary>
@@ -187,7 +187,7 @@ public static class Texts
     public static string ResumeProblem(ResumeProblem problem, Language l) => problem.Kind switch
     {
         ResumeProblemKind.NothingLeft => l.T("Od ove linije do kraja fajla nema više pokreta.", "There are no more moves from this line to the end of the file."),
-        ResumeProblemKind.NeedsEarlierCoordinateSystem => l.T($"Ne može se nastaviti: linija {problem.Line.SourceLineNumber} ({problem.Line.Text}) mijenja koordinatni sistem, pa se ne zna gdje bi laser trebao biti.", $"Can't resume: line {problem.Line.SourceLineNumber} ({problem.Line.Text}) changes the coordinate system, so where the laser should be is unknown."),
+        ResumeProblemKind.UnsupportedCommand => l.T($"Ne može se nastaviti: linija {problem.Line.SourceLineNumber} ({problem.Line.Text}) mijenja koordinatni sistem, pa se ne zna gdje bi laser trebao biti.", $"Can't resume: line {problem.Line.SourceLineNumber} ({problem.Line.Text}) changes the coordinate system, so where the laser should be is unknown."),
         _ => l.T($"Ne može se nastaviti: linija {problem.Line.SourceLineNumber} je predugačka kad joj se doda način kretanja.", $"Can't resume: line {problem.Line.SourceLineNumber} is too long once its motion mode is added.")
     };
 
@@ -221,10 +221,10 @@ public static class Texts
     /// </summary>
     public static string JobState(GrblCore.JobState state, Language l) => state switch
     {
-        GrblCore.JobState.Idle => l.T("Spreman", "Ready"),
+        GrblCore.JobState.Ready => l.T("Spreman", "Ready"),
         GrblCore.JobState.Running => l.T("Radi", "Running"),
         GrblCore.JobState.Paused => l.T("Pauziran", "Paused"),
-        GrblCore.JobState.BreakPending => l.T("Planirana pauza", "Scheduled break"),
+        GrblCore.JobState.Break => l.T("Planirana pauza", "Scheduled break"),
         GrblCore.JobState.Completed => l.T("Završen", "Finished"),
         GrblCore.JobState.Stopped => l.T("Zaustavljen", "Stopped"),
         _ => l.T("Prekinut", "Aborted")

@@ -60,7 +60,7 @@ public sealed class GCodeJob : IDisposable
 	public GCodeProgram Program { get; }
 
 	/// <summary>Where the work stands; <see cref="StateChanged"/> fires on every change of it.</summary>
-	public JobState State { get; private set; } = JobState.NotStarted;
+	public JobState State { get; private set; } = JobState.Ready;
 
 	/// <summary>True while the work could still be carried out; a job does not become live again.</summary>
 	public bool IsActive => State is JobState.Running or JobState.Paused or JobState.Break;
@@ -113,7 +113,7 @@ public sealed class GCodeJob : IDisposable
 	public void Start()
 	{
 		if (!_grbl.IsReady) throw new InvalidOperationException("Grbl is not ready.");
-		if (!TryChangeState(JobState.Running, JobState.NotStarted)) throw new InvalidOperationException("Job was already started.");
+		if (!TryChangeState(JobState.Running, JobState.Ready)) throw new InvalidOperationException("Job was already started.");
 		Feed();
 	}
 
@@ -298,7 +298,7 @@ public sealed class GCodeJob : IDisposable
 	/// unexpected.
 	/// </summary>
 	void OnGrblRestarted(GrblVersion version) =>
-		Abort(_grbl.LastStartRequested ? JobAbortReason.ProgramReset : JobAbortReason.UnexpectedGrblRestart);
+		Abort(_grbl.LastStartRequested ? JobAbortReason.Reset : JobAbortReason.GrblRestarted);
 
 	void Abort(JobAbortReason reason)
 	{

@@ -14,5 +14,8 @@ public enum JobAbortReason
 	/// <summary>
 	/// The firmware restarted under us, although the link is up and this controller ordered no reset.
 	/// </summary>
-	GrblRestarted
+	GrblRestarted,
+
+	/// <summary>The job was not aborted.</summary>
+	None
 }

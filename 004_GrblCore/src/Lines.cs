@@ -75,7 +75,7 @@ public sealed partial class GCodeProgram
 				text = Decimals().Replace(text, m => double.Parse(m.Value, CultureInfo.InvariantCulture)
 					.ToString("0.###", CultureInfo.InvariantCulture));
 				issues.Add(new GCodeIssue(sourceNumber,
-					CountedLength(text) > maxLineLength ? GCodeIssueKind.TooLong : GCodeIssueKind.LineShortened,
+					CountedLength(text) > maxLineLength ? GCodeIssueKind.TooLong : GCodeIssueKind.Shortened,
 					sourceLine));
 			}
 			// Very long lines lose all their spaces.

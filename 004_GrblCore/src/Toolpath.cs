@@ -97,7 +97,7 @@ public sealed class Toolpath {
 
             // Feed moves with the spindle off are kept apart from cuts, so they are left out of
             // CutBounds.
-            var kindOut = motion == "G0" ? SegmentKind.Rapid : spindle ? SegmentKind.Cut : SegmentKind.Plunge;
+            var kindOut = motion == "G0" ? SegmentKind.Rapid : spindle ? SegmentKind.Cut : SegmentKind.Move;
 
             // Arcs outside the XY plane are drawn as straight lines between their XY end points.
             if ((motion == "G2" || motion == "G3") && xyPlane) {

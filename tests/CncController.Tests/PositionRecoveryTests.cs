@@ -1,0 +1,36 @@
+using CncController.Remote;
+using GrblCore;
+
+namespace CncController.Tests;
+
+public class PositionRecoveryTests
+{
+    /// <summary>
+    /// Set zero survives a soft reset untouched; a board restart loses the machine position, asks,
+    /// and a Yes puts the remembered work position back.
+    /// </summary>
+    [Fact]
+    public void SetZeroSurvivesAResetAndARestartAsksToRestoreIt()
+    {
+        using var h = new SessionHarness();
+        h.Connect();
+        h.Run(() => h.Session.Jog(Axis.X, 10));
+        h.WaitFor(() => h.Session.LastStatus is { State: MachineState.Idle, MachinePosition.X: 10 }, "the jog");
+        Assert.True(h.Api.Execute(new RemoteCommand { Name = "SetZero" }, null).Done);
+        h.WaitFor(() => h.Session.PositionConfirmed && h.Session.LastStatus?.WorkPosition == new Position(0, 0, 0), "the zero");
+
+        h.Run(h.Session.Reset);
+        h.WaitFor(() => h.Log.Count(l => l.StartsWith("<< Grbl 0.8c")) == 2 && h.Session.PositionConfirmed, "the position after the reset");
+        Assert.Equal(new Position(0, 0, 0), h.Run(() => h.Session.LastStatus!.WorkPosition));
+        Assert.Null(h.Run(() => h.Session.PendingQuestion));
+
+        h.Run(() => h.Session.Simulator.Restart());
+        h.WaitFor(() => h.Session.PendingQuestion != null, "the position question");
+        Assert.True(h.Logged("Grbl restarted by itself"));
+        var snapshot = h.Run(h.Api.BuildSnapshot);
+        Assert.Equal(new RemotePosition(0, 0, 0), snapshot.Machine);
+        var reply = h.Api.Execute(new RemoteCommand { Name = "Answer", Id = snapshot.QuestionId, Value = true }, null);
+        Assert.True(reply.Done, reply.Text);
+        h.WaitFor(() => h.Session.PositionConfirmed && h.Session.LastStatus?.WorkPosition == new Position(0, 0, 0), "the restored position");
+    }
+}
