@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using CncController.App;
+using CncController.Remote;
 
 namespace CncController.Tests;
 
@@ -14,14 +15,17 @@ public sealed class SessionHarness : IDisposable
     readonly Timer _tick;
     int _threadId;
 
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "cnc-tests-" + Guid.NewGuid().ToString("N"));
+    public string Folder { get; }
+    /// <summary>Leaves the folder in place on Dispose, for a second run of the program on it.</summary>
+    public bool KeepFolder { get; set; }
     public MachineSession Session { get; }
     public PageApi Api { get; }
     public ConcurrentQueue<string> Log { get; } = new();
     public ConcurrentQueue<string> Notifications { get; } = new();
 
-    public SessionHarness(Action<AppSettings>? configure = null, Func<DateTime>? clock = null)
+    public SessionHarness(Action<AppSettings>? configure = null, Func<DateTime>? clock = null, string? folder = null)
     {
+        Folder = folder ?? Path.Combine(Path.GetTempPath(), "cnc-tests-" + Guid.NewGuid().ToString("N"));
         _thread = new Thread(() =>
         {
             _threadId = Environment.CurrentManagedThreadId;
@@ -68,6 +72,11 @@ public sealed class SessionHarness : IDisposable
         }
     }
 
+    /// <summary>A command as the LAN page sends it.</summary>
+    public CommandReply Command(RemoteCommand command) => Run(() => Api.Execute(command, LanServer.Origin));
+
+    public MachineSnapshot Snapshot() => Run(Api.BuildSnapshot);
+
     public bool Logged(string part) => Log.Any(l => l.Contains(part, StringComparison.Ordinal));
 
     /// <summary>Connects to a simulator port, fast-forwarded, and waits for a trusted, idle machine.</summary>
@@ -90,6 +99,7 @@ public sealed class SessionHarness : IDisposable
         _tick.Dispose();
         try { Run(Session.Dispose); } catch (TimeoutException) { }
         _queue.CompleteAdding();
+        if (KeepFolder) return;
         try { Directory.Delete(Folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
