@@ -18,7 +18,7 @@ public partial class LanDialog : Form
     {
         InitializeComponent();
         _language = settings.Language;
-        if (_language == Language.EN)
+        if (_language == Language.English)
         {
             Text = "Local network";
             lblInfo.Text = "A phone or another computer on the same network (Wi-Fi) opens the program's page directly, without the website or the internet. The first time, it enters the code below or scans the QR code.";

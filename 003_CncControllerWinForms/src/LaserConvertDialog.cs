@@ -16,7 +16,7 @@ public partial class LaserConvertDialog : Form
     {
         InitializeComponent();
         _language = language;
-        if (language == Language.EN)
+        if (language == Language.English)
         {
             lblInfo.Text = "This is an original ArtCAM file. Plunging into the material switches the laser on (M3), lifting switches it off (M5), and Z is removed. Enter a speed (feed) for each toolpath.";
             colNumber.HeaderText = "Toolpath";

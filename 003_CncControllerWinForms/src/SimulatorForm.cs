@@ -28,7 +28,7 @@ public partial class SimulatorForm : Form
         _simulator = simulator;
         _language = language;
 
-        Text = T("Simulirani Grbl ", "Simulated Grbl ") + (simulator.Firmware == SimulatedFirmware.V11 ? "1.1" : "0.8c");
+        Text = T("Simulirani Grbl ", "Simulated Grbl ") + (simulator.Firmware == SimulatedFirmware.Grbl11 ? "1.1" : "0.8c");
 
         if (language == Language.English)
         {
