@@ -1,0 +1,2 @@
+// STAND-IN for the remote website; everything is in Site.cs.
+RemoteSite.Site.Build(args).Run();
