@@ -8,6 +8,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
+using System.Runtime.InteropServices;
 using CncController.App;
 
 var queue = new BlockingCollection<Action>();
@@ -27,7 +28,6 @@ var api = new PageApi(session, Post, AppData.UploadFolder);
 var remote = new RemoteLink(api, Post);
 remote.StateChanged += () => Console.WriteLine(remote.StateText);
 var lan = new LanServer(api, Post, Path.Combine(AppContext.BaseDirectory, "ui"));
-lan.StateChanged += () => Console.WriteLine(lan.StateText);
 using var tick = new Timer(_ => Post(session.Tick), null, 250, 250);
 session.Log(T("Program pokrenut.", "Program started."));
 
@@ -62,15 +62,20 @@ if (lan.State == LanState.Running)
 Console.WriteLine(T("Simulator: speed <n>, autorestart on|off, restart, garble, unplug; kraj: quit",
     "Simulator: speed <n>, autorestart on|off, restart, garble, unplug; end: quit"));
 
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    Post(Close);
-};
+// Ctrl-C and SIGTERM close as the window's close button does (the LAN server's host listens to
+// them too, so Console.CancelKeyPress would not be reached).
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
 new Thread(ReadCommands) { IsBackground = true }.Start();
 foreach (var action in queue.GetConsumingEnumerable())
     action();
 return;
+
+void OnSignal(PosixSignalContext context)
+{
+    context.Cancel = true;
+    Post(Close);
+}
 
 // What MainForm.SaveOnExit does that is not the window's, and the disconnect an update does.
 void Close()
