@@ -1022,7 +1022,9 @@ public sealed partial class MachineSession : IDisposable
         // Each handler checks job == _job because a replaced job's events may still be queued in
         // the post delegate; without the check a disposed job could drive the state of the new
         // one.
-        job.StateChanged += state => _post(() => { if (job == _job) OnJobStateChanged(job, state); });
+        // The count is read when the state changes, not when the posted handler runs, by which
+        // time the first lines of a fresh start may already be answered.
+        job.StateChanged += state => { var completed = job.CompletedCount; _post(() => { if (job == _job) OnJobStateChanged(job, state, completed); }); };
         job.ProgressChanged += _ => _post(() => { if (job == _job) OnProgress(job); });
         job.LineFailed += (line, error) => _post(() => { if (job == _job) OnJobLineFailed(line, error); });
         var estimate = Estimate;
@@ -1053,7 +1055,7 @@ public sealed partial class MachineSession : IDisposable
         ProgressChanged?.Invoke();
     }
 
-    private void OnJobStateChanged(GCodeJob job, JobState state)
+    private void OnJobStateChanged(GCodeJob job, JobState state, int completed)
     {
         var last = job.LastCompletedLine;
         var where = last == null ? "" : T($" Zadnja prihvaćena linija: ", $" Last accepted line: ") + $"{last.SourceLineNumber} ({last.Text}).";
@@ -1063,7 +1065,7 @@ public sealed partial class MachineSession : IDisposable
                 // Running after a break only clears the break times and logs nothing; the break
                 // messages already describe it.
                 if (_breakStart != null) { _breakUntil = _breakStart = null; }
-                else Log(job.CompletedCount != job.StartIndex ? T("Posao nastavljen.", "Job resumed.")
+                else Log(completed != job.StartIndex ? T("Posao nastavljen.", "Job resumed.")
                     : job.StartIndex == 0 ? T("Posao pokrenut.", "Job started.")
                     : T("Posao nastavljen od linije ", "Job resumed from line ") +
                         $"{job.Program.Lines[job.StartIndex].SourceLineNumber}.");

@@ -32,7 +32,8 @@ public class RunJobTests
         h.WaitFor(() => h.Session.Job?.State == JobState.Completed, "the end of the job");
         var done = h.Snapshot();
         Assert.Equal(("Finished", 11, false), (done.JobState, done.Completed, done.JobActive));
-        Assert.True(h.Logged("Job paused.") && h.Logged("Job resumed.") && h.Logged("Job finished in"));
+        Assert.Equal(["Job started.", "Job paused.", "Job resumed."], h.Log.Where(l => l.StartsWith("Job ")).Take(3).Select(l => l.Split(" Last")[0]));
+        Assert.True(h.Logged("Job finished in"));
         Assert.Contains("Job finished", h.Notifications);
     }
 
