@@ -7,7 +7,7 @@ public class PositionRecoveryTests
 {
     /// <summary>
     /// Set zero survives a soft reset untouched; a board restart loses the machine position, asks,
-    /// and a Yes puts the remembered work position back.
+    /// and a Yes puts the remembered work position back, a No keeps the new one.
     /// </summary>
     [Fact]
     public void SetZeroSurvivesAResetAndARestartAsksToRestoreIt()
@@ -32,5 +32,14 @@ public class PositionRecoveryTests
         var reply = h.Api.Execute(new RemoteCommand { Name = "Answer", Id = snapshot.QuestionId, Value = true }, null);
         Assert.True(reply.Done, reply.Text);
         h.WaitFor(() => h.Session.PositionConfirmed && h.Session.LastStatus?.WorkPosition == new Position(0, 0, 0), "the restored position");
+        Assert.False(h.Command(new RemoteCommand { Name = "Answer", Id = snapshot.QuestionId, Value = true }).Done);
+
+        h.Run(() => h.Session.Jog(Axis.Y, 1));
+        h.WaitFor(() => h.Session.LastStatus is { State: MachineState.Idle, WorkPosition.Y: 1 }, "the second jog");
+        h.Run(() => h.Session.Simulator.Restart());
+        h.WaitFor(() => h.Snapshot().QuestionId > snapshot.QuestionId, "the second question");
+        Assert.True(h.Command(new RemoteCommand { Name = "Answer", Id = h.Snapshot().QuestionId, Value = false }).Done);
+        Assert.True(h.Logged("Remembered position discarded, the work position is now"));
+        Assert.True(h.Snapshot().PositionConfirmed);
     }
 }
