@@ -53,7 +53,7 @@
   <button id="restore" class="btn">{Vrati zapamćenu poziciju|Restore the remembered position}</button></div>\
   <h2 class="card-title">Laser</h2>\
   <div class="row"><button id="laser" class="btn"></button>\
-  <span id="power-row" hidden><input id="power" class="form-control num" type="number" min="0" step="1"> / <span id="power-max"></span>\
+  <span id="power-row" hidden><span class="small text-muted">S</span><input id="power" class="form-control num" type="number" min="0" step="1"><span id="power-max"></span>\
   <button id="set-power" class="btn">{Postavi snagu|Set power}</button></span></div>\
  </div></section>\
  <section class="card"><div class="card-body">\
@@ -112,11 +112,12 @@
         $("lang-bs").classList.toggle("active", lang === "bs");
         $("lang-en").classList.toggle("active", lang === "en");
         showOffline();
+        draw();
     }
 
     // ---- Transport: WebView2 messaging in the desktop window, else the WebSocket ----
 
-    var socket = null, linked = !!webview, desktopOnline = true, nextId = 1, pending = {};
+    var served = /^https?:$/.test(location.protocol), socket = null, linked = !!webview, desktopOnline = true, nextId = 1, pending = {};
 
     function post(message) {
         if (webview) webview.postMessage(message);
@@ -148,7 +149,7 @@
 
     function openSocket() {
         // desktop.html opened as a file has no server to talk to.
-        if (!/^https?:$/.test(location.protocol)) return;
+        if (!served) return;
         socket = new WebSocket((location.protocol === "https:" ? "wss://" : "ws://") + location.host + "/socket");
         socket.onopen = function () { linked = true; showOffline(); post({ type: "ready" }); };
         socket.onmessage = function (e) { receive(JSON.parse(e.data)); };
@@ -166,7 +167,7 @@
     }
 
     function showOffline() {
-        var text = !linked ? T("Nema veze s programom, ponovo se spajam...", "No connection to the program, reconnecting...")
+        var text = !linked ? T("Nema veze s programom.", "No connection to the program.") + (served ? T(" Ponovo se spajam...", " Reconnecting...") : "")
             : !desktopOnline ? T("Program nije na vezi.", "The program is offline.") : "";
         $("offline").textContent = text;
         $("offline").hidden = !text;
@@ -459,10 +460,11 @@
 
         $("laser").textContent = s.laserOn ? T("Ugasi laser", "Laser off") : T("Upali laser", "Laser on");
         $("laser").classList.toggle("btn-danger", s.laserOn);
-        $("power-row").hidden = s.laserPower == null || s.laserPowerMax == null;
+        // The power is known only on a Grbl that uses S words; its highest value once $30 is read.
+        $("power-row").hidden = s.laserPower == null;
         fillInput($("power"), s.laserPower);
         $("power").max = s.laserPowerMax == null ? "" : s.laserPowerMax;
-        $("power-max").textContent = s.laserPowerMax;
+        $("power-max").textContent = s.laserPowerMax == null ? "" : "/ " + s.laserPowerMax;
 
         $("file-name").textContent = s.fileName || T("Nema učitanog fajla.", "No file is loaded.");
         $("file-info").textContent = s.fileInfo || "";
@@ -536,7 +538,6 @@
 
     setLanguage(lang);
     lock(true);
-    draw();
     if (webview) {
         webview.addEventListener("message", function (e) { receive(e.data); });
         post({ type: "ready" });
