@@ -707,9 +707,9 @@ public class MainForm : Form
         var (versionText, updateText, updateTone) = UpdateText();
         var host = new HostState(
             RemoteAccessAvailable, _remote.StateText,
-            _remote.State switch { RemoteState.On => (int)Tone.Good, RemoteState.Problem => (int)Tone.Bad, RemoteState.Connecting => (int)Tone.Muted, _ => (int)Tone.Neutral },
+            _remote.State switch { RemoteState.Connected => (int)Tone.Green, RemoteState.Failed => (int)Tone.Red, RemoteState.Connecting => (int)Tone.Muted, _ => (int)Tone.Grey },
             _lan.StateText,
-            _lan.State switch { LanState.On => (int)Tone.Good, LanState.Problem => (int)Tone.Bad, LanState.Connecting => (int)Tone.Muted, _ => (int)Tone.Neutral },
+            _lan.State switch { LanState.Running => (int)Tone.Green, LanState.Failed => (int)Tone.Red, LanState.Starting => (int)Tone.Muted, _ => (int)Tone.Grey },
             VersionText: versionText, UpdateText: updateText, UpdateTone: (int)updateTone);
         // Until the page exists nothing is stored in _shownHost, so the first call after the page
         // is created always sends.
@@ -766,10 +766,10 @@ public class MainForm : Form
     private (string Version, string? Text, Tone Tone) UpdateText() =>
         _updates.State switch
         {
-            UpdateState.Available => (Version(), T($"Nova verzija {_updates.NewVersion}: nadogradi", $"New version {_updates.NewVersion}: update"), Tone.Good),
+            UpdateState.Available => (Version(), T($"Nova verzija {_updates.NewVersion}: nadogradi", $"New version {_updates.NewVersion}: update"), Tone.Green),
             UpdateState.Downloading => (Version(), T($"Preuzimam verziju {_updates.NewVersion}... {_updates.Progress}%", $"Downloading version {_updates.NewVersion}... {_updates.Progress}%"), Tone.Muted),
-            UpdateState.Failed => (Version(), T($"Nadogradnja nije uspjela ({_updates.Error}), probaj ponovo", $"The update failed ({_updates.Error}), try again"), Tone.Bad),
-            _ => (Version(), null, Tone.Neutral),
+            UpdateState.Failed => (Version(), T($"Nadogradnja nije uspjela ({_updates.Error}), probaj ponovo", $"The update failed ({_updates.Error}), try again"), Tone.Red),
+            _ => (Version(), null, Tone.Grey),
         };
 
     private string Version() => T("Verzija ", "Version ") + AppUpdates.CurrentVersion;
