@@ -17,7 +17,7 @@
 
     var markup = '\
 <header class="statusbar">\
- <div class="brand"><span class="brand-name">THE <span>LORLETRO</span> WORKSHOP</span><span class="brand-tool">CNC Controller</span></div>\
+ <div class="brand"><span class="brand-name"><span>CNC</span> CONTROLLER</span></div>\
  <span id="connection" class="chip"></span><span id="state" class="chip"></span>\
  <span class="host-only"><button id="remote" class="chip link" hidden></button><button id="lan" class="chip link" hidden></button>\
  <span id="version" class="chip" hidden></span><button id="update" class="chip link" hidden></button></span>\
