@@ -72,7 +72,7 @@ public class FileJobTests
         Assert.True(h.Command(new() { Name = "Frame" }).Done);
         Assert.True(h.Logged("Frame: X 20 to 30, Y 20 to 25 (laser off), then back."));
         Assert.False(h.Snapshot().LaserOn);
-        h.WaitFor(() => h.Log.Count(l => l.StartsWith(">> ")) >= 9 && h.Session.LastStatus is { State: MachineState.Idle, WorkPosition: { X: 3, Y: 4 } }, "the way back");
+        h.WaitFor(() => h.Session.Grbl.PendingCount == 0 && h.Session.Simulator is { State: "Idle", WorkPosition: { X: 3, Y: 4 } }, "the way back");
         Assert.Equal([">> M5", ">> G90 G0 X20 Y20", ">> G0 X30", ">> G0 Y25", ">> G0 X20", ">> G0 Y20", ">> G0 X3 Y4"],
             h.Log.Where(l => l.StartsWith(">> ")).Skip(2).ToArray());
         Assert.False(h.Run(() => h.Session.Simulator.LaserOn));

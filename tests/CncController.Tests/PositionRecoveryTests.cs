@@ -19,8 +19,9 @@ public class PositionRecoveryTests
         Assert.True(h.Api.Execute(new RemoteCommand { Name = "SetZero" }, null).Done);
         h.WaitFor(() => h.Session.PositionConfirmed && h.Session.LastStatus?.WorkPosition == new Position(0, 0, 0), "the zero");
 
+        var greeting = h.Run(() => h.Session.Version);
         h.Run(h.Session.Reset);
-        h.WaitFor(() => h.Log.Count(l => l.StartsWith("<< Grbl 0.8c")) == 2 && h.Session.PositionConfirmed, "the position after the reset");
+        h.WaitFor(() => !ReferenceEquals(h.Session.Version, greeting) && h.Session.LastStatus != null && h.Session.PositionConfirmed, "the position after the reset");
         Assert.Equal(new Position(0, 0, 0), h.Run(() => h.Session.LastStatus!.WorkPosition));
         Assert.Null(h.Run(() => h.Session.PendingQuestion));
 
