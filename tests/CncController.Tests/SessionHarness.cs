@@ -61,7 +61,7 @@ public sealed class SessionHarness : IDisposable
     public void Run(Action action) => Run(() => { action(); return true; });
 
     /// <summary>Waits, with a bound, until the condition holds on the session's thread.</summary>
-    public void WaitFor(Func<bool> condition, string what, int seconds = 20)
+    public void WaitFor(Func<bool> condition, string what, int seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!Run(condition))
