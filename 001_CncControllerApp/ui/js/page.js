@@ -282,7 +282,7 @@
         });
     }
     on("convert", function () {
-        var feeds = Array.prototype.map.call($("artcam-rows").querySelectorAll("input"), function (i) { return parseInt(i.value, 10); });
+        var feeds = Array.prototype.map.call($("artcam-rows").querySelectorAll("input"), function (i) { var n = Number(i.value); return Number.isInteger(n) && Math.abs(n) < 2147483648 ? n : 0; });
         command("Convert", { text: artcamFile, feeds: feeds }).then(function (r) { if (r && r.done) { showArtcam(null); $("upload-file").value = ""; } });
     });
 
