@@ -77,12 +77,12 @@ void OnSignal(PosixSignalContext context)
     Post(Close);
 }
 
-// What MainForm.SaveOnExit does that is not the window's, and the disconnect an update does.
+// What MainForm.SaveOnExit and Dispose do that is not the window's. Like them, it does not
+// disconnect, so a job that is still running is remembered as interrupted for the next start.
 void Close()
 {
     session.Log(T("Program zatvoren.", "Program closed."));
     Task.Run(lan.StopAsync).Wait(TimeSpan.FromSeconds(3));
-    session.Disconnect();
     session.SaveSettings();
     remote.Dispose();
     session.Dispose();
@@ -96,7 +96,16 @@ void ReadCommands()
     {
         var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) continue;
-        if (words[0] == "quit") { Post(Close); return; }
+        if (words[0] == "quit")
+        {
+            // As MainForm_FormClosing: asks only while a job is active, and a No keeps the program running.
+            var jobActive = new TaskCompletionSource<bool>();
+            Post(() => jobActive.SetResult(session.JobActive));
+            if (jobActive.Task.Result && !Ask(T("Posao je u toku. Zatvoriti program i prekinuti slanje? (d/n) ", "A job is running. Close the program and stop sending? (y/n) ")))
+                continue;
+            Post(Close);
+            return;
+        }
         Post(() => Simulator(words));
     }
 }
