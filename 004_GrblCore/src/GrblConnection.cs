@@ -149,9 +149,10 @@ public sealed class GrblConnection : IDisposable
     /// <summary>Real-time ctrl-X: stop, flush buffers, and reboot back into the banner.</summary>
     public void SoftReset()
     {
-        // Cleared before sending ctrl-X so Pump cannot push lines that the reset will discard
-        // anyway.
+        // Cleared before sending ctrl-X so neither Pump nor SendLine pushes lines that the reset
+        // will discard anyway; IsReady stays false until the new banner.
         ClearQueues();
+        Version = null;
         _softResetSent = true;
         WriteRealtime(0x18);
     }

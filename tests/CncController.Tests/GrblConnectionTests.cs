@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text;
 using GrblCore;
 using GrblCore.Simulation;
 
@@ -32,6 +33,52 @@ public class GrblConnectionTests
 
         simulator.CorruptNextStatus();
         Assert.True(SpinWait.SpinUntil(() => lines.Any(l => l.StartsWith('<')), 5_000));
+    }
+
+    /// <summary>After a soft reset nothing is taken until the new banner, so every line sent is answered.</summary>
+    [Fact]
+    public void AfterASoftResetLinesWaitForTheNewBanner()
+    {
+        var wire = new Wire();
+        using var grbl = new GrblConnection();
+        var answered = new BlockingCollection<string>();
+        grbl.Acknowledged += (line, _) => answered.Add(line);
+        grbl.Open(wire);
+        wire.Lines.Add(GrblSimulator.Banner11);
+        Assert.True(SpinWait.SpinUntil(() => grbl.IsReady, 5_000));
+
+        grbl.SoftReset();
+        Assert.False(grbl.IsReady);
+        Assert.Throws<InvalidOperationException>(() => grbl.SendLine("G0 X1"));
+
+        wire.Lines.Add(GrblSimulator.Banner11);
+        Assert.True(SpinWait.SpinUntil(() => grbl.IsReady, 5_000));
+        grbl.SendLine("G0 X2");
+        wire.Lines.Add("ok");
+        Assert.True(answered.TryTake(out var line, 5_000));
+        Assert.Equal("G0 X2", line);
+    }
+
+    /// <summary>A line that its comment makes longer than Grbl's receive buffer is still read to its end.</summary>
+    [Fact]
+    public void TheSimulatorAnswersALineLongerThanItsReceiveBuffer()
+    {
+        using var simulator = new GrblSimulator { TimeScale = 10 };
+        simulator.Start();
+        using var port = simulator.Connect();
+        port.Write(Encoding.ASCII.GetBytes($"G0 X1 ({new string('c', 150)})\n"));
+        Assert.Equal("ok", port.ReadLine());
+    }
+
+    /// <summary>A wire whose replies the test gives, line by line.</summary>
+    sealed class Wire : IGrblTransport
+    {
+        public readonly BlockingCollection<string> Lines = new();
+        public bool IsOpen { get; private set; } = true;
+        public bool IsPresent => true;
+        public string? ReadLine() => Lines.TryTake(out var line, 100) ? line : null;
+        public void Write(byte[] data) { }
+        public void Dispose() => IsOpen = false;
     }
 
     static GrblStatus NextStatus(BlockingCollection<GrblStatus> statuses, Func<GrblStatus, bool> wanted)

@@ -164,8 +164,22 @@ public sealed class GrblSimulator : IDisposable
     /// </summary>
     private double StepsPerMm(int axis) => _settings[(_v11 ? 100 : 0) + axis];
 
-    /// <summary>The travel rate of a <c>G0</c>, capped per axis in V1.1.</summary>
-    private double SeekRate => _v11 ? Math.Min(_settings[110], _settings[111]) : _settings[5];
+    /// <summary>
+    /// The travel rate of a <c>G0</c> from the parser position to <paramref name="target"/>, capped
+    /// in V1.1 so that no axis moves faster than its own $110–$112.
+    /// </summary>
+    private double SeekRate(double[] target)
+    {
+        if (!_v11) return _settings[5];
+        var length = Distance(_parserPosition, target);
+        var rate = double.PositiveInfinity;
+        for (var axis = 0; axis < Axes; axis++)
+        {
+            var share = Math.Abs(target[axis] - _parserPosition[axis]) / length;
+            if (share > 0) rate = Math.Min(rate, _settings[110 + axis] / share);
+        }
+        return double.IsInfinity(rate) ? Math.Min(_settings[110], _settings[111]) : rate;
+    }
 
     private double Acceleration => _v11 ? _settings[120] : _settings[8];
     private double DefaultFeed => _v11 ? 0 : _settings[4];
@@ -489,8 +503,10 @@ public sealed class GrblSimulator : IDisposable
                     case (byte)'~': CycleStart(); break;
                     case 0x18: SoftReset(); break; // ctrl-x
                     default:
-                        // Once 127 bytes are waiting, further bytes are silently dropped.
-                        if (_rx.Length < RxBufferSize)
+                        // Grbl keeps reading the current line while no earlier line waits to
+                        // run, so bytes are silently dropped only once 127 wait behind such a line.
+                        if (_rx.Length >= RxBufferSize) ProcessInput();
+                        if (_rx.Length < RxBufferSize || !_lineActive)
                             _rx.Append((char)b);
                         break;
                 }
@@ -1208,7 +1224,7 @@ public sealed class GrblSimulator : IDisposable
         {
             if (power < 0) return "Value < 0.0";
             // S, M3/M4/M5 and M8/M9 take effect as queued actions, so they change only after
-            // earlier motion has finished.
+            // earlier motion has finished, and not at all in check mode.
             Sync(() => _spindle = power);
         }
         if (laser is { } on) Sync(() => _laser = on);
@@ -1241,10 +1257,14 @@ public sealed class GrblSimulator : IDisposable
                 case 30:
                     // Seek through the optional intermediate point to the stored position.
                     if (hasCoordinates)
-                        AddMove(Target(values, scale, false), SeekRate);
+                    {
+                        var via = Target(values, scale, false);
+                        AddMove(via, SeekRate(via));
+                    }
                     // The stored position is cloned so a later G28.1 or G30.1 cannot alter a move
                     // already queued.
-                    AddMove((double[])(word == 28 ? _g28 : _g30).Clone(), SeekRate);
+                    var stored = (double[])(word == 28 ? _g28 : _g30).Clone();
+                    AddMove(stored, SeekRate(stored));
                     moved = true;
                     break;
 
@@ -1294,7 +1314,7 @@ public sealed class GrblSimulator : IDisposable
             }
             else
             {
-                AddMove(target, _motion == 0 ? SeekRate : _feed);
+                AddMove(target, _motion == 0 ? SeekRate(target) : _feed);
             }
         }
 
@@ -1313,7 +1333,9 @@ public sealed class GrblSimulator : IDisposable
 
     private void Sync(Action apply)
     {
-        _steps.Enqueue(new Step(null, 0, apply));
+        // In check mode nothing is switched, as nothing moves.
+        if (_mode != MachineMode.CheckMode)
+            _steps.Enqueue(new Step(null, 0, apply));
     }
 
     /// <summary>The absolute target for a line, or machine coordinates for <c>G53</c>.</summary>
