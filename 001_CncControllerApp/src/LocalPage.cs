@@ -55,10 +55,13 @@ public sealed class LocalPage : IDisposable
 
     public void Receive(string json)
     {
-        JsonElement message;
+        JsonDocument document;
         // Malformed input is dropped silently, since no request id can be read from it to answer.
-        try { message = JsonDocument.Parse(json).RootElement; }
+        try { document = JsonDocument.Parse(json); }
         catch (JsonException) { return; }
+        // Released once handled; an invoked call reads its arguments before its first await.
+        using var parsed = document;
+        var message = parsed.RootElement;
 
         var type = message.TryGetProperty("type", out var t) ? t.GetString() : null;
         // On ready, everything is sent in full first, so later timer flushes only need to carry
