@@ -96,7 +96,7 @@ public sealed class GCodeJob : IDisposable
 
 	/// <summary>Fires with the new state on every change of <see cref="State"/>.</summary>
 	public event Action<JobState>? StateChanged;
-	/// <summary>Fires with the new completed-line count for program lines only, not setup or marker lines.</summary>
+	/// <summary>Fires with the new completed-line count for program lines only, not preamble or extra lines.</summary>
 	public event Action<int>? ProgressChanged;
 	/// <summary>
 	/// Fires after a line is rejected. A rejected program line pauses the job; a rejected

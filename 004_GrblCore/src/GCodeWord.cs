@@ -1,8 +1,4 @@
-using System.CodeDom.Compiler;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Ports;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace GrblCore;
@@ -13,7 +9,7 @@ public readonly partial record struct GCodeWord(char Letter, string Value)
     /// <summary>The letter followed by the value as written (e.g. <c>X1.5</c>).</summary>
     public string Text => $"{Letter}{Value}";
 
-    /// <summary>Parses the value as a number; the comparison is culture-invariant.</summary>
+    /// <summary>Parses the value as a number; the parse is culture-invariant.</summary>
     public bool TryGetNumber(out decimal number) =>
         decimal.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
 

@@ -1,4 +1,3 @@
-using System.IO.Ports;
 using System.Text;
 
 namespace GrblCore;
@@ -154,7 +153,7 @@ public sealed class GrblConnection : IDisposable
         ClearQueues();
         Version = null;
         _softResetSent = true;
-        WriteRealtime(0x18);
+        WriteRealtime(CtrlX);
     }
     #endregion
 
@@ -162,7 +161,7 @@ public sealed class GrblConnection : IDisposable
     private void ReadLoop()
     {
         var port = _port!;
-        var ride = DisconnectReason.ReadError;
+        var reason = DisconnectReason.ReadError;
         string? err = null;
         while (!_closing)
         {
@@ -182,7 +181,7 @@ public sealed class GrblConnection : IDisposable
             {
                 if (!port.IsPresent)
                 {
-                    ride = DisconnectReason.PortRemoved;
+                    reason = DisconnectReason.PortRemoved;
                     break;
                 }
                 continue;
@@ -197,7 +196,7 @@ public sealed class GrblConnection : IDisposable
         if (!_closing)
         {
             Cleanup();
-            Disconnected?.Invoke(ride, err);
+            Disconnected?.Invoke(reason, err);
         }
     }
 

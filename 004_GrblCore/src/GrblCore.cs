@@ -115,7 +115,7 @@ public static partial class ArtCamLaserConverter
 
 		// The last motion command seen, and the last one written out.
 		string? motion = null;
-		string? position = null;
+		string? writtenMotion = null;
 
 		foreach (string raw in lines)
 		{
@@ -195,7 +195,7 @@ public static partial class ArtCamLaserConverter
 			// A line dropped for holding only a motion word leaves the modal command unwritten.
 			// The next bare move must then restate it.
 			bool restore = moves && !leftMotion
-				&& motion != null && motion != position;
+				&& motion != null && motion != writtenMotion;
 
 			if (!rewrote && !restore)
 			{
@@ -213,8 +213,8 @@ public static partial class ArtCamLaserConverter
 				result.Add(restore ? motion + " " + text : text);
 			}
 
-			// Position tracks the motion command now modal in the output, not in the source.
-			if (leftMotion || restore) position = motion;
+			// writtenMotion tracks the motion command now modal in the output, not in the source.
+			if (leftMotion || restore) writtenMotion = motion;
 		}
 
 		// The output always ends with the laser off.

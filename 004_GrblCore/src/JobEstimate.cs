@@ -105,8 +105,8 @@ public sealed class JobEstimate
         if (cos >= 0.95) return 0;                                            // (near) a reversal
 
         double speed = Math.Min(previousSpeed, currentSpeed);
-        // Near-straight junctions skip the deviation limit. As sin goes to 0, that formula would
-        // drive the speed to 0.
+        // Near-straight junctions skip the deviation limit. As sin goes to 1, 1 - sin goes to 0
+        // and that formula would divide by zero.
         if (cos > -0.95)
         {
             // This is sin of half the angle, from cos via the half-angle identity.

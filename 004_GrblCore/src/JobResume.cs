@@ -73,9 +73,9 @@ public static class JobResume
         if (implicitMotion)
             text = modal.Motion + (words.Count > 1 && !text.Contains(' ') ? "" : " ") + text;
         // More than 50 significant characters is reported rather than sent.
-        if (text.Count(c => !char.IsWhiteSpace(c)) > 50) { problem = new ResumeProblem(ResumeProblemKind.LineTooLong, line); return false; }
+        if (text.Count(c => !char.IsWhiteSpace(c)) > GCodeProgram.DefaultMaxLineLength) { problem = new ResumeProblem(ResumeProblemKind.LineTooLong, line); return false; }
         // Dropping spaces keeps longer lines under 127 characters.
-        if (text.Length > 126) text = text.Replace(" ", "");                         // space saving only; a word is still a word
+        if (text.Length > GrblConnection.MaxLineLength) text = text.Replace(" ", "");                         // space saving only; a word is still a word
 
         // If the file never set Z before this line, the tool stays at its current height.
         var start = new Position(modal.X, modal.Y, modal.ZUsed ? modal.Z : currentWork.Z);

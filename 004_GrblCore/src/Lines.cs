@@ -79,7 +79,7 @@ public sealed partial class GCodeProgram
 					sourceLine));
 			}
 			// Very long lines lose all their spaces.
-			if (text.Length > 126) text = Whitespace().Replace(text, "");
+			if (text.Length > GrblConnection.MaxLineLength) text = Whitespace().Replace(text, "");
 			lines.Add(new GCodeLine(sourceNumber, text));
 		}
 

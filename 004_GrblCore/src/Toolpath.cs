@@ -123,7 +123,7 @@ public sealed class Toolpath {
             double dx = x2 - x1, dy = y2 - y1;
             double dist = Math.Sqrt(dx * dx + dy * dy);
             if (dist == 0) return;
-            // h is the signed distance from the chord midpoint to the centre, divided by the chord
+            // h is the signed distance from the chord midpoint to the centre, divided by half the chord
             // length; if 2|R| is shorter than the chord, Max(0, …) clamps it so the centre lands
             // on the midpoint instead of yielding NaN.
             double h = -Math.Sqrt(Math.Max(0, 4 * R * R - dx * dx - dy * dy)) / dist;

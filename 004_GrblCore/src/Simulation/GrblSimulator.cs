@@ -15,8 +15,8 @@ namespace GrblCore.Simulation;
 /// </para>
 /// <para>
 /// <b>Time is driven by the clock, not by the host.</b> A background thread advances a stopwatch
-/// and moves the axes in proportion to it, scaled by <see cref="TimeScale"/>. Because motion runs to
-/// completion on its own, a feed hold left idle genuinely empties the planner — exactly as it would
+/// and moves the axes in proportion to it, scaled by <see cref="TimeScale"/>. Because motion advances
+/// on its own, a feed hold decelerates to a stop without the host doing anything — exactly as it would
 /// against hardware.
 /// </para>
 /// <para>
@@ -1210,7 +1210,7 @@ public sealed class GrblSimulator : IDisposable
             }
         }
 
-        // Units are modal, so a requested rate is still millimetres per minute.
+        // G20/G21 are modal; this scale converts the line's lengths and rates to millimetres.
         var scale = _inches ? 25.4 : 1.0;
 
         // Feed is kept in millimetres per minute; under G20, F10 is stored as 254.
@@ -1231,7 +1231,7 @@ public sealed class GrblSimulator : IDisposable
         if (coolant is { } cool) Sync(() => _coolant = cool);
 
         bool hasCoordinates = values.ContainsKey('X') || values.ContainsKey('Y') || values.ContainsKey('Z');
-        bool moved = false;
+        bool axisWordsUsed = false;
 
         if (nonModal is { } word)
         {
@@ -1249,7 +1249,7 @@ public sealed class GrblSimulator : IDisposable
                     ForEachAxis(values, (axis, v) => offsets[axis] = v * scale);
                     // Marking the line as handled keeps its axis words from also being taken as a
                     // motion target.
-                    moved = true;
+                    axisWordsUsed = true;
                     _wcoCountdown = 0;   // the offset is now known — report it on the next status read
                     break;
 
@@ -1265,7 +1265,7 @@ public sealed class GrblSimulator : IDisposable
                     // already queued.
                     var stored = (double[])(word == 28 ? _g28 : _g30).Clone();
                     AddMove(stored, SeekRate(stored));
-                    moved = true;
+                    axisWordsUsed = true;
                     break;
 
                 case 28.1m:
@@ -1279,7 +1279,7 @@ public sealed class GrblSimulator : IDisposable
                 case 92:
                     // Re-anchors the coordinate system at the current position.
                     ForEachAxis(values, (axis, v) => _g92[axis] = _parserPosition[axis] - _coordinates[_coordinateSystem][axis] - v * scale);
-                    moved = true;
+                    axisWordsUsed = true;
                     _wcoCountdown = 0;   // the offset is now known — report it on the next status read
                     break;
 
@@ -1294,7 +1294,7 @@ public sealed class GrblSimulator : IDisposable
         if (motion != null)
             _motion = motion.Value;
 
-        if (hasCoordinates && !moved)
+        if (hasCoordinates && !axisWordsUsed)
         {
             // G80 cancels motion, so axis words with no motion mode are an error.
             if (_motion < 0)
@@ -1396,7 +1396,7 @@ public sealed class GrblSimulator : IDisposable
 
         var start = _parserPosition;
         var clockwise = _motion == 2;
-        double centre0, centre1;
+        double centreOffset0, centreOffset1;
 
         if (values.TryGetValue('R', out var rawRadius))
         {
@@ -1419,18 +1419,18 @@ public sealed class GrblSimulator : IDisposable
             if (!clockwise) centerProjection = -centerProjection;
             if (radius < 0) centerProjection = -centerProjection;
 
-            centre0 = 0.5 * (d0 - d1 * centerProjection);
-            centre1 = 0.5 * (d1 + d0 * centerProjection);
+            centreOffset0 = 0.5 * (d0 - d1 * centerProjection);
+            centreOffset1 = 0.5 * (d1 + d0 * centerProjection);
         }
         else
         {
-            centre0 = values.GetValueOrDefault(off0) * scale;
-            centre1 = values.GetValueOrDefault(off1) * scale;
+            centreOffset0 = values.GetValueOrDefault(off0) * scale;
+            centreOffset1 = values.GetValueOrDefault(off1) * scale;
         }
 
-        var c0 = start[axis0] + centre0;
-        var c1 = start[axis1] + centre1;
-        var radiusOut = Math.Sqrt(centre0 * centre0 + centre1 * centre1);
+        var c0 = start[axis0] + centreOffset0;
+        var c1 = start[axis1] + centreOffset1;
+        var radiusOut = Math.Sqrt(centreOffset0 * centreOffset0 + centreOffset1 * centreOffset1);
 
         var from = Math.Atan2(start[axis1] - c1, start[axis0] - c0);
         var sweep = Math.Atan2(target[axis1] - c1, target[axis0] - c0) - from;
@@ -1455,7 +1455,7 @@ public sealed class GrblSimulator : IDisposable
         // than its flat projection.
         var arcLength = Math.Sqrt(Math.Pow(Math.Abs(sweep) * radiusOut, 2) + helix * helix);
 
-        // There is at least one segment, each about $10 long. A quarter circle of radius 10 is ≈
+        // There is at least one segment, each about ArcSegment long. A quarter circle of radius 10 is ≈
         // 15.708 mm, which gives 157 segments at 0.1 mm.
         var segments = Math.Max(1, (int)Math.Floor(arcLength / Math.Max(ArcSegment, 1e-3)));
         var previous = (double[])start.Clone();
