@@ -10,8 +10,8 @@ namespace CncController.App;
 /// <summary>
 /// Every folder the program owns, in one place.
 ///
-/// The installer runs as an administrator but the program runs as a
-/// prisoner, so the installed files must never be written — the settings
+/// The installer runs as an administrator but the program runs as an
+/// ordinary user, so the installed files must never be written — the settings
 /// file lives in the user's own profile instead.
 /// </summary>
 public static class AppData

@@ -53,7 +53,7 @@ public static class Languages
 
 /// <summary>
 /// Everything the program remembers between runs: window position, language,
-/// last folder opened, jog step, and the per-stream feed rates.
+/// last folder opened, jog step, and the per-toolpath feed rates.
 /// </summary>
 public sealed class AppSettings
 {
@@ -70,7 +70,7 @@ public sealed class AppSettings
 
     public WindowPlacement? Window { get; set; }
 
-    /// <summary>The machine limits, as the engineers configured them last session.</summary>
+    /// <summary>The machine limits, as last read from Grbl's settings (or the defaults).</summary>
     [JsonIgnore]
     public MachineLimits Limits => new(
         SeekRate, DefaultFeed, Acceleration, JunctionDeviation);
@@ -129,7 +129,7 @@ public sealed class AppSettings
 
     public string? LanCode { get; set; }
 
-    public int LanPort { get; set; } = 8090;
+    public int LanPort { get; set; } = LanServer.DefaultPort;
 
     public int AcceptedTerms { get; set; }
 

@@ -65,7 +65,7 @@ public sealed class LanServer : IAsyncDisposable
             // Only the last 300 lines are kept. A newly connected page receives them as its
             // starting log.
             _recentLog.Enqueue(new LogLine(time, text));
-            while (_recentLog.Count > 300)
+            while (_recentLog.Count > PagePublisher.LogBufferSize)
                 _recentLog.Dequeue();
         };
     }
@@ -303,8 +303,8 @@ public sealed class LanServer : IAsyncDisposable
     }
 
     private bool Authorized(HttpContext context)
-        => context.Request.Cookies.TryGetValue(CookieName, out var had)
-           && had is not null && Same(had, _code);
+        => context.Request.Cookies.TryGetValue(CookieName, out var cookie)
+           && cookie is not null && Same(cookie, _code);
 
     private static bool SameOrigin(HttpContext context)
     {

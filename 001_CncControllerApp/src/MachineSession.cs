@@ -14,7 +14,7 @@ namespace CncController.App;
 /// the running job. Holds no GUI types, so everything here is testable.
 ///
 /// The transports reader thread must never touch the session. It wraps everything in the
-/// post delegate (Dispatcher.Invoke in the GUI) and all state is only changed there.
+/// post delegate (the window's BeginInvoke in the GUI) and all state is only changed there.
 /// </summary>
 public sealed partial class MachineSession : IDisposable
 {
@@ -86,9 +86,9 @@ public sealed partial class MachineSession : IDisposable
     private string T(string bosnian, string english) => Texts.T(Language, bosnian, english);
     private readonly GrblConnection _grbl = new();
     private readonly Stopwatch _jobClock = new();
-    private int _baud = 9600;
+    private int _baud = DefaultBaud;
 
-    /// <summary>Restarts of the Grbl board and auto-resumes of the current job (memory only).</summary>
+    /// <summary>Restarts of the Grbl board and compressor breaks during the current job (memory only).</summary>
     private readonly List<JobEvent> _jobEvents = new();
 
     private const int MaxIssuesShown = 10;
@@ -664,9 +664,9 @@ public sealed partial class MachineSession : IDisposable
         }
         // 126 characters is the longest console line accepted; longer ones are refused here
         // instead of being sent.
-        if (line.Length > 126)
+        if (line.Length > GrblConnection.MaxLineLength)
         {
-            Log(T($"Nije poslano: linija je duža od {126} znakova.", $"Not sent: the line is longer than {126} characters."));
+            Log(T($"Nije poslano: linija je duža od {GrblConnection.MaxLineLength} znakova.", $"Not sent: the line is longer than {GrblConnection.MaxLineLength} characters."));
             return false;
         }
         if (!_grbl.IsReady)
@@ -873,9 +873,8 @@ public sealed partial class MachineSession : IDisposable
     {
         if (!CanLoadFile) return false;
         GCodeProgram program;
-        // 50 is the line length limit the program is checked against; the same number appears in
-        // the too-long alert.
-        try { program = GCodeProgram.Load(path, 50); }
+        // The program is checked against the line length limit that the too-long alert names.
+        try { program = GCodeProgram.Load(path, GCodeProgram.DefaultMaxLineLength); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Alert($"{T("Greška s fajlom:", "File error:")}{Environment.NewLine}{e.Message}");
@@ -941,7 +940,7 @@ public sealed partial class MachineSession : IDisposable
             .Select(i => $"  {i.SourceLineNumber}: {i.OriginalText.Trim()}"));
         var more = tooLong.Count > MaxIssuesShown
             ? $"{Environment.NewLine}  ... {T("i još", "and")} {tooLong.Count - MaxIssuesShown}{T("", " more")}" : "";
-        Alert($"{T($"{tooLong.Count} linija je predugo za Grbl ({50} znakova) i ovaj fajl se ne može pokrenuti:", $"{tooLong.Count} lines are too long for Grbl ({50} characters) and this file can't run:")}{Environment.NewLine}{listed}{more}");
+        Alert($"{T($"{tooLong.Count} linija je predugo za Grbl ({GCodeProgram.DefaultMaxLineLength} znakova) i ovaj fajl se ne može pokrenuti:", $"{tooLong.Count} lines are too long for Grbl ({GCodeProgram.DefaultMaxLineLength} characters) and this file can't run:")}{Environment.NewLine}{listed}{more}");
     }
 
     // Frame
@@ -1035,7 +1034,7 @@ public sealed partial class MachineSession : IDisposable
         _memory.JobFile = ProgramPath;
         // JobLine is the last line accepted before the start. With no lines before it, nothing is
         // remembered as interrupted.
-        _memory.JobLine = job.StartIndex <= 0 ? (int?)null : Program.Lines[job.StartIndex - 1].SourceLineNumber;
+        _memory.JobLine = job.StartIndex <= 0 ? null : Program.Lines[job.StartIndex - 1].SourceLineNumber;
         _memory.JobPosition = null;
         SavePositionMemory();
         _jobClock.Restart();
@@ -1245,11 +1244,10 @@ public sealed partial class MachineSession : IDisposable
         Settings.Compressors = schedule;
         SaveSettings();
         UpdateCompressors();
-        var t = schedule == null
+        Log(schedule == null
             ? T("Raspored pauze obrisan.", "Break schedule cleared.")
             : T($"Raspored pauze upisan: u {schedule.KnownStart:HH:mm:ss}, svakih {schedule.Period.TotalMinutes:0.#} min.",
-                $"Break schedule set: at {schedule.KnownStart:HH:mm:ss}, every {schedule.Period.TotalMinutes:0.#} min.");
-        Log(t);
+                $"Break schedule set: at {schedule.KnownStart:HH:mm:ss}, every {schedule.Period.TotalMinutes:0.#} min."));
     }
 
     /// <summary>
@@ -1262,7 +1260,7 @@ public sealed partial class MachineSession : IDisposable
         if (schedule == null) return false;
         var now = _clock();
         // How long the lines Grbl still has to run, up to this one, take.
-        var tail = estimate.Remaining(Math.Max(job.StartIndex, job.CompletedCount - 17))
+        var tail = estimate.Remaining(Math.Max(job.StartIndex, job.CompletedCount - GrblConnection.PlannerSize))
             - estimate.Remaining(index + 1);
         return schedule.ShouldBreak(now, now + tail);
     }

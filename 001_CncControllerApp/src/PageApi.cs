@@ -66,7 +66,7 @@ public sealed class PageApi
         Changed?.Invoke();
     }
 
-    /// <summary>Runs <paramref name="func"/> on the session's own thread and waits for the answer there.</summary>
+    /// <summary>Runs <paramref name="func"/> on the session's own thread; the returned task carries its result.</summary>
     /// <remarks>
     /// Everything a request reads - the log, the serial-port state, the ports that are
     /// open - belongs to that thread. This is the only way such a read gets there.
@@ -650,21 +650,21 @@ public sealed class PageApi
         var segments = toolpath.Segments;
         // Each segment takes four numbers, X1, Y1, X2 and Y2, rounded to three decimals; the kind
         // is 0 for a rapid move, 1 for a feed move with the laser off and 2 for a cut.
-        var lines = new double[segments.Count * 4];
+        var coordinates = new double[segments.Count * 4];
         var lineIndex = new int[segments.Count];
-        var kind = new int[segments.Count];
+        var kinds = new int[segments.Count];
 
         for (var i = 0; i < segments.Count; i++)
         {
             var s = segments[i];
-            lines[4 * i] = Math.Round(s.X1, 3);
-            lines[4 * i + 1] = Math.Round(s.Y1, 3);
-            lines[4 * i + 2] = Math.Round(s.X2, 3);
-            lines[4 * i + 3] = Math.Round(s.Y2, 3);
+            coordinates[4 * i] = Math.Round(s.X1, 3);
+            coordinates[4 * i + 1] = Math.Round(s.Y1, 3);
+            coordinates[4 * i + 2] = Math.Round(s.X2, 3);
+            coordinates[4 * i + 3] = Math.Round(s.Y2, 3);
             lineIndex[i] = s.LineIndex;
-            kind[i] = s.Kind switch { SegmentKind.Rapid => 0, SegmentKind.Move => 1, _ => 2 };
+            kinds[i] = s.Kind switch { SegmentKind.Rapid => 0, SegmentKind.Move => 1, _ => 2 };
         }
 
-        return new ToolpathData(Path.GetFileName(_session.ProgramPath ?? ""), lines, lineIndex, kind);
+        return new ToolpathData(Path.GetFileName(_session.ProgramPath ?? ""), coordinates, lineIndex, kinds);
     }
 }

@@ -66,8 +66,8 @@ public sealed class PositionMemory
     {
         // Both positions must already be known and match for the write to be skipped; a first call
         // always saves.
-        if (WorkPosition is { } remembered && MachinePosition is { } rememberedM &&
-            PositionRecovery.Same(remembered, work) && PositionRecovery.Same(rememberedM, machine))
+        if (WorkPosition is { } rememberedWork && MachinePosition is { } rememberedMachine &&
+            PositionRecovery.Same(rememberedWork, work) && PositionRecovery.Same(rememberedMachine, machine))
             return false;
         WorkPosition = work;
         MachinePosition = machine;

@@ -2,8 +2,8 @@ using GrblCore;
 namespace CncController.App;
 
 /// <summary>
-/// What is known when a job is resumed: the machine position the head is in now, the one the
-/// program starts from, and when and where in which file that start was saved.
+/// What is asked when a restarted Grbl has lost its position: the work position it reports now,
+/// the remembered work position to restore, when that was saved, and the job and line that were running.
 /// </summary>
 public sealed record PositionQuestion(
     Position Current,

@@ -96,7 +96,7 @@ public static class Texts
     }
 
     /// <summary>
-    /// Shows the remembered position with its time, or a note in the Attention tone while the
+    /// Shows the remembered position with its time, or a note in the Orange tone while the
     /// position still waits to be confirmed; in that case the time is left out.
     /// </summary>
     public static (string Text, Tone Tone) Remembered(MachineSession session)
