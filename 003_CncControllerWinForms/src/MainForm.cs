@@ -137,7 +137,7 @@ public class MainForm : Form
             // Keeps only the newest 300 lines; adding the 301st drops the oldest. A page created
             // later is therefore seeded with at most 300 lines.
             _recentLog.Enqueue(new LogLine(time, text));
-            while (_recentLog.Count > 300) _recentLog.Dequeue();
+            while (_recentLog.Count > PagePublisher.LogBufferSize) _recentLog.Dequeue();
         };
         // Subscribed before ShowPageHost, so on each session change the simulator window is
         // checked before the header is refreshed.
@@ -279,7 +279,7 @@ public class MainForm : Form
 
     private void OpenFile()
     {
-        if (!_session.CanLoadFile) return;    // a job is running, or a G-code file is still being read
+        if (!_session.CanLoadFile) return;    // a job is running
 
         using var dialog = new OpenFileDialog
         {
@@ -307,10 +307,10 @@ public class MainForm : Form
         {
             // Every line is read once here, and the same array is passed both to the check and to
             // the conversion.
-            var first = File.ReadAllLines(path);
-            if (ArtCamLaserConverter.NeedsConversion(first))
+            var lines = File.ReadAllLines(path);
+            if (ArtCamLaserConverter.NeedsConversion(lines))
             {
-                var converted = ConvertForLaser(path, first);
+                var converted = ConvertForLaser(path, lines);
                 // Null means one of the two dialogs was cancelled. In that case nothing is loaded,
                 // not even the original file.
                 if (converted is null) return;
@@ -336,10 +336,10 @@ public class MainForm : Form
     /// </summary>
     private string? ConvertForLaser(string path, string[] lines)
     {
-        var paths = ArtCamLaserConverter.FindToolpaths(lines);
+        var toolpaths = ArtCamLaserConverter.FindToolpaths(lines);
 
         IReadOnlyList<int> feeds;
-        using (var dialog = new LaserConvertDialog(Path.GetFileName(path), paths,
+        using (var dialog = new LaserConvertDialog(Path.GetFileName(path), toolpaths,
             Settings.FirstToolpathFeed, Settings.OtherToolpathsFeed, _session.Language))
         {
             // Cancelling the feed dialog returns before any setting is changed.
@@ -366,7 +366,7 @@ public class MainForm : Form
         if (save.ShowDialog(this) != DialogResult.OK) return null;
         // WriteAllLines replaces any existing file of that name.
         File.WriteAllLines(save.FileName, ArtCamLaserConverter.Convert(lines, feeds));
-        _session.Log(T($"Konvertovano za laser ({paths.Count} putanja, feed {string.Join(" / ", feeds)}) i spremljeno: {save.FileName}", $"Converted for the laser ({paths.Count} toolpaths, feed {string.Join(" / ", feeds)}) and saved: {save.FileName}"));
+        _session.Log(T($"Konvertovano za laser ({toolpaths.Count} putanja, feed {string.Join(" / ", feeds)}) i spremljeno: {save.FileName}", $"Converted for the laser ({toolpaths.Count} toolpaths, feed {string.Join(" / ", feeds)}) and saved: {save.FileName}"));
         return save.FileName;
     }
 
