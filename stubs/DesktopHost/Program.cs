@@ -62,8 +62,8 @@ if (lan.State == LanState.Running)
 Console.WriteLine(T("Simulator: speed <n>, autorestart on|off, restart, garble, unplug; kraj: quit",
     "Simulator: speed <n>, autorestart on|off, restart, garble, unplug; end: quit"));
 
-// Ctrl-C and SIGTERM close as the window's close button does (the LAN server's host listens to
-// them too, so Console.CancelKeyPress would not be reached).
+// Ctrl-C and SIGTERM close at once, without the question `quit` asks while a job runs (the LAN
+// server's host listens to them too, so Console.CancelKeyPress would not be reached).
 using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
 using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
 new Thread(ReadCommands) { IsBackground = true }.Start();

@@ -4,7 +4,7 @@ using GrblCore;
 
 namespace CncController.Tests;
 
-/// <summary>M1, M2, M9, M10: the connection, the live status, unlocking and the console.</summary>
+/// <summary>The connection, the live status, unlocking and the console.</summary>
 public class ConnectionJobTests
 {
     [Fact]

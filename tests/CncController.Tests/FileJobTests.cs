@@ -5,7 +5,7 @@ using GrblCore;
 
 namespace CncController.Tests;
 
-/// <summary>M3, M4, M6: loading a file, the ArtCAM conversion and framing.</summary>
+/// <summary>Loading a file, the ArtCAM conversion and framing.</summary>
 public class FileJobTests
 {
     static UploadedFile File(string name, params string[] lines) => new(name, Encoding.UTF8.GetBytes(string.Join("\n", lines)));

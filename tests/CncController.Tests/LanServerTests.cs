@@ -6,7 +6,7 @@ using CncController.App;
 
 namespace CncController.Tests;
 
-/// <summary>L1: the local network page behind its code.</summary>
+/// <summary>The local network page behind its code.</summary>
 public sealed class LanServerTests : IAsyncLifetime
 {
     readonly SessionHarness _h = new();

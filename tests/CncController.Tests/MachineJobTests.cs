@@ -5,7 +5,7 @@ using GrblCore;
 
 namespace CncController.Tests;
 
-/// <summary>M7, M8, M14, M15, M16, M17: moving and positions, the laser, Grbl settings, language, log and what is kept across runs.</summary>
+/// <summary>Moving and positions, the laser, Grbl settings, language, log and what is kept across runs.</summary>
 public class MachineJobTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using GrblCore;
 
 namespace CncController.Tests;
 
-/// <summary>M5, M11, M12, M13: running a job, resuming it from a line, after a restart, and around breaks.</summary>
+/// <summary>Running a job, resuming it from a line, after a restart, and around breaks.</summary>
 public class RunJobTests
 {
     /// <summary>A zigzag of <paramref name="moves"/> feed moves of 10 mm at F600, laser on.</summary>

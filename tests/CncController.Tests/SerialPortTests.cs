@@ -5,7 +5,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace CncController.Tests;
 
-/// <summary>M1 on a serial port: a pseudo-terminal plays the board.</summary>
+/// <summary>A session on a serial port: a pseudo-terminal plays the board.</summary>
 public class SerialPortTests
 {
     [DllImport("libc", SetLastError = true)]

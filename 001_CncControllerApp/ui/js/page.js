@@ -1,7 +1,7 @@
 /*
  * The program's page, one script for both: desktop.html inside the desktop window (WebView2
  * messaging) and lan.html in a browser on the local network (the WebSocket /socket). It builds
- * the markup, speaks LocalPage's protocol (see PAGE.md) and shows what the snapshot says; every
+ * the markup, speaks LocalPage's protocol and shows what the snapshot says; every
  * control sends one RemoteCommand, or calls a method of the page or of the desktop window.
  */
 (function () {
