@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the desktop window (003_CncControllerWinForms, WinForms + WebView2), which runs
+ * STAND-IN for the desktop window (CncController.WinForms, WinForms + WebView2), which runs
  * only on Windows. It joins the program's own classes as MainForm does - MachineSession, PageApi,
  * RemoteLink, LanServer - with every session action on one thread of its own, and does the
  * window's part and no more: the terms gate, the simulator panel as console lines, and what
