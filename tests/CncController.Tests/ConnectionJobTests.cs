@@ -54,6 +54,8 @@ public class ConnectionJobTests
     {
         using var h = new SessionHarness();
         h.Connect();
+        // At the simulator's own pace the move lasts 12 s, long enough for a status to see it run.
+        h.Run(() => h.Session.Simulator.TimeScale = 1);
         Assert.True(h.Command(new() { Name = "Jog", Axis = "X", Distance = 100 }).Done);
         h.WaitFor(() => h.Session.LastStatus?.State == MachineState.Run, "the move");
         Assert.True(h.Command(new() { Name = "Reset" }).Done);

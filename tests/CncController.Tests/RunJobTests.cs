@@ -70,8 +70,9 @@ public class RunJobTests
         h.WaitFor(() => h.Session.LastStatus?.WorkPosition?.X >= 30, "some progress");
         Assert.True(h.Command(new() { Name = "Pause" }).Done);
         h.WaitFor(() => h.Session.LastStatus?.State == MachineState.Queue, "the hold");
+        var greeting = h.Run(() => h.Session.Version);
         Assert.True(h.Command(new() { Name = "Reset" }).Done);
-        h.WaitFor(() => h.Snapshot() is { JobState: "Aborted", CanResumeFrom: true }, "a trusted position after the reset");
+        h.WaitFor(() => !ReferenceEquals(h.Session.Version, greeting) && h.Snapshot() is { JobState: "Aborted", CanResumeFrom: true }, "a trusted position after the reset");
 
         var preview = h.Run(() => h.Api.PreviewResume(null))!;
         Assert.StartsWith("The job stopped: the last line Grbl accepted was ", preview.StoppedText);
