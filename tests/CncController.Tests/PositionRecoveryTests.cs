@@ -16,7 +16,7 @@ public class PositionRecoveryTests
         h.Connect();
         h.Run(() => h.Session.Jog(Axis.X, 10));
         h.WaitFor(() => h.Session.LastStatus is { State: MachineState.Idle, MachinePosition.X: 10 }, "the jog");
-        Assert.True(h.Api.Execute(new RemoteCommand { Name = "SetZero" }, null).Done);
+        Assert.True(h.Run(() => h.Api.Execute(new RemoteCommand { Name = "SetZero" }, null)).Done);
         h.WaitFor(() => h.Session.PositionConfirmed && h.Session.LastStatus?.WorkPosition == new Position(0, 0, 0), "the zero");
 
         var greeting = h.Run(() => h.Session.Version);
@@ -30,7 +30,7 @@ public class PositionRecoveryTests
         Assert.True(h.Logged("Grbl restarted by itself"));
         var snapshot = h.Run(h.Api.BuildSnapshot);
         Assert.Equal(new RemotePosition(0, 0, 0), snapshot.Machine);
-        var reply = h.Api.Execute(new RemoteCommand { Name = "Answer", Id = snapshot.QuestionId, Value = true }, null);
+        var reply = h.Run(() => h.Api.Execute(new RemoteCommand { Name = "Answer", Id = snapshot.QuestionId, Value = true }, null));
         Assert.True(reply.Done, reply.Text);
         h.WaitFor(() => h.Session.PositionConfirmed && h.Session.LastStatus?.WorkPosition == new Position(0, 0, 0), "the restored position");
         Assert.False(h.Command(new RemoteCommand { Name = "Answer", Id = snapshot.QuestionId, Value = true }).Done);
